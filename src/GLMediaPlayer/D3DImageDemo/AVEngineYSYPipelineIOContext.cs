@@ -39,6 +39,15 @@ namespace D3DImageDemo
             GC.KeepAlive(avio_alloc_context_read_packet_delegate);
         }
 
+        /// <summary>
+        /// 以Pipe为数据源创建FFmpeg的AVIOContext, 设置为AVFormatContext的pb后用avformat_open_input打开
+        /// </summary>
+        public AVIOContext* CreateAVIOContext()
+        {
+            var buffer = (byte*)ffmpeg.av_malloc(proccess_in_size);
+            return ffmpeg.avio_alloc_context(buffer, proccess_in_size, 0, (void*)pipeIntptr, avio_alloc_context_read_packet_func, default, default);
+        }
+
         private static int read_buffer(void* opaque, byte* buf, int buf_size)
         {
             try

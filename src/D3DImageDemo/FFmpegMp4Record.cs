@@ -1,0 +1,6 @@
+namespace ZENNETRA.AVEngineFFmpeg
+{
+    public class FFmpegMp4Record
+    {
+    }
+}
