@@ -17,7 +17,7 @@ unsafe
     var frame2RGB24FrameFactory = new AVEngineFrame2RGB24FrameFactory();
 
     // The whole file goes into the Pipe at once; its flush is not awaited, since it waits until FFmpeg has read past 64 KiB.
-    var ioContext = new AVEngineYSPipelineIOContext();
+    using var ioContext = new AVEngineYSPipelineIOContext();
     ioContext.Pipe.Writer.Write(File.ReadAllBytes(args[0]));
     _ = ioContext.Pipe.Writer.FlushAsync();
     ioContext.Pipe.Writer.Complete();

@@ -5,19 +5,33 @@ using System.Buffers;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipelines;
+using System.Threading.Tasks;
 
 namespace ZENNETRA.AVEngineFFmpeg.Tests
 {
     /// <summary>
-    /// Writes a sample's bytes into a pipeline IO context's Pipe, opens it through the context's AVIOContext and reads its packets.
+    /// Writes a sample's bytes, at once or after writeDelay ms, into a pipeline IO context's Pipe, opens it through the context's AVIOContext and reads its packets.
     /// </summary>
     public static unsafe class Demuxer
     {
-        public static int ReadPackets(Pipe pipe, AVIOContext* pb, byte[] sample, List<byte[]> packets)
+        public static int ReadPackets(Pipe pipe, AVIOContext* pb, byte[] sample, List<byte[]> packets, int writeDelay = 0)
         {
-            pipe.Writer.Write(sample);
-            _ = pipe.Writer.FlushAsync();
-            pipe.Writer.Complete();
+            void Write()
+            {
+                pipe.Writer.Write(sample);
+                _ = pipe.Writer.FlushAsync();
+                pipe.Writer.Complete();
+            }
+
+            // As from a live stream, the bytes may come only after FFmpeg has begun to read.
+            if (writeDelay > 0)
+            {
+                _ = Task.Delay(writeDelay).ContinueWith(_ => Write());
+            }
+            else
+            {
+                Write();
+            }
 
             var formatContext = ffmpeg.avformat_alloc_context();
             formatContext->pb = pb;

@@ -5,9 +5,12 @@ namespace ZENNETRA.AVEngineFFmpeg
 {
     public unsafe class AVEngineIOContext
     {
+        // 交给FFmpeg的函数指针要求委托一直存活
+        private static readonly avio_alloc_context_read_packet avio_alloc_context_read_packet_delegate = read_buffer;
+
         public static avio_alloc_context_read_packet_func read()
         {
-            return new avio_alloc_context_read_packet(read_buffer);
+            return avio_alloc_context_read_packet_delegate;
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace D3DImageDemo
 {
-    public unsafe class AVEngineNV12PipelineIOContext
+    public unsafe class AVEngineNV12PipelineIOContext : IDisposable
     {
         public Pipe Pipe { get; }
 
@@ -55,7 +55,9 @@ namespace D3DImageDemo
                 var gcHandle = GCHandle.FromIntPtr((IntPtr)opaque);
                 if (gcHandle.Target is Pipe pipe)
                 {
-                    if (pipe.Reader.TryRead(out var readResult))
+                    // 等待生产者写入数据; 只有读取被取消时才返回0
+                    var readResult = pipe.Reader.ReadAsync().AsTask().Result;
+                    if (!readResult.IsCanceled)
                     {
                         if (readResult.Buffer.Length <= 0)
                         {
@@ -85,6 +87,20 @@ namespace D3DImageDemo
             {
                 return ffmpeg.AVERROR_EOF;
             }
+        }
+
+        /// <summary>
+        /// 释放Pipe的GCHandle和Cts, 在关闭用CreateAVIOContext打开的输入之后调用
+        /// </summary>
+        public void Dispose()
+        {
+            if (pipeIntptr != IntPtr.Zero)
+            {
+                GCHandle.FromIntPtr(pipeIntptr).Free();
+                pipeIntptr = IntPtr.Zero;
+            }
+
+            Cts.Dispose();
         }
 
         private static long seek_buffer(void* opaque, long offset, int whence)
