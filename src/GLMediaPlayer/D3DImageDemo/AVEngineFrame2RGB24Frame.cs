@@ -13,7 +13,7 @@ namespace ZENNETRA.AVEngineFFmpeg
         private AVCodec* h265_AVCodec = null;//指向AVCodec指定编码器 
         private AVCodecContext* h264_AVCodecContext = null;//指向AVCodecContext视频解码器上下文 
         private AVCodecContext* h265_AVCodecContext = null;//指向AVCodecContext视频解码器上下文 
-        private AVCodecID selectAVCodecID = 0;
+        private AVCodecID selectAVCodecID = AVCodecID.AV_CODEC_ID_NONE;
         private SwsContext* swsContext;
         private int proccess_in_size = 1024 * 40;
         private MemoryStream in_MemoryStream;
