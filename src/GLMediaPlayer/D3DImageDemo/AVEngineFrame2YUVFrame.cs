@@ -24,7 +24,7 @@ namespace ZENNETRA.AVEngineFFmpeg
         {
             avio_alloc_context_read_packet_delegate = read_packet;
             avio_alloc_context_read_packet_func = new avio_alloc_context_read_packet_func();
-            avio_alloc_context_read_packet_func.Pointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(avio_alloc_context_read_packet_delegate);
+            avio_alloc_context_read_packet_func.Pointer = Marshal.GetFunctionPointerForDelegate(avio_alloc_context_read_packet_delegate);
             GC.KeepAlive(avio_alloc_context_read_packet_delegate);
         }
         public AVEngineFrame2YUVFrame()
