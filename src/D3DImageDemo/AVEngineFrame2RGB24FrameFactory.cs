@@ -10,27 +10,27 @@ namespace ZENNETRA.AVEngineFFmpeg
 
         public AVEngineFrame2RGB24Frame Get(string uid, int channelNo, int dstWidth, int dstHeight)
         {
-            if (AVEngineFrame2RGB24FrameDict.TryGetValue($"{uid}_{channelNo}_{dstWidth}_{dstHeight}", out var a))
+            if (AVEngineFrame2RGB24FrameDict.TryGetValue($"{uid}_{channelNo}_{dstWidth}_{dstHeight}", out var value))
             {
-                if (a.SelectAVCodecID == AVCodecID.AV_CODEC_ID_NONE)
+                if (value.SelectAVCodecID == AVCodecID.AV_CODEC_ID_NONE)
                 {
                     if (cacheChannelAVCodecIDDict.TryGetValue($"{uid}_{channelNo}", out var valueAVCodecID))
                     {
-                        a.SelectAVCodecID = valueAVCodecID;
+                        value.SelectAVCodecID = valueAVCodecID;
                     }
                 }
 
-                return a;
+                return value;
             }
             else
             {
-                a = new AVEngineFrame2RGB24Frame();
+                value = new AVEngineFrame2RGB24Frame();
                 if (cacheChannelAVCodecIDDict.TryGetValue($"{uid}_{channelNo}", out var valueAVCodecID))
                 {
-                    a.SelectAVCodecID = valueAVCodecID;
+                    value.SelectAVCodecID = valueAVCodecID;
                 }
-                AVEngineFrame2RGB24FrameDict.TryAdd($"{uid}_{channelNo}_{dstWidth}_{dstHeight}", a);
-                return a;
+                AVEngineFrame2RGB24FrameDict.TryAdd($"{uid}_{channelNo}_{dstWidth}_{dstHeight}", value);
+                return value;
             }
         }
 
@@ -49,7 +49,7 @@ namespace ZENNETRA.AVEngineFFmpeg
 
         public void Remove(string uid, int channelNo, int dstWidth, int dstHeight)
         {
-            AVEngineFrame2RGB24FrameDict.TryRemove($"{uid}_{channelNo}_{dstWidth}_{dstHeight}", out var a);
+            AVEngineFrame2RGB24FrameDict.TryRemove($"{uid}_{channelNo}_{dstWidth}_{dstHeight}", out var value);
         }
     }
 }
